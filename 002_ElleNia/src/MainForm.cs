@@ -16,7 +16,7 @@ namespace ElleNia {
     public class MainForm : Form {
         private const string AppName = "欧卡虚拟中控盒";
         private const string AppVersion = "1.2.1";
-        private const string ServerUrl = "https://cockpit-server.example";
+        private static readonly string ServerUrl = Environment.GetEnvironmentVariable("WELDEREX_SERVER") ?? "https://cockpit-server.example";
         [DllImport("dwmapi.dll")]
         private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int value, int size);
         protected override void OnHandleCreated(EventArgs e) {
@@ -86,7 +86,7 @@ namespace ElleNia {
                     // Diagnostics are logged only after the form is shown, so the sizes and DPI
                     // reflect the final layout. The account check starts here, not in the
                     // constructor, so BeginInvoke has a window handle.
-                    AppendLog("[桌面] 窗口信息 " + Width + "x" + Height + " client=" + ClientSize.Width + "x" + ClientSize.Height + " dpi=" + DeviceDpi + " bounds=" + Bounds + " screen=" + Screen.FromControl(this).Bounds + " browser=" + (_browser == null ? "null" : _browser.Bounds.ToString()));
+                    AppendLog("[桌面] 窗口信息 " + Width + "x" + Height + " client=" + ClientSize.Width + "x" + ClientSize.Height + " dpi=" + (int)CreateGraphics().DpiX + " bounds=" + Bounds + " screen=" + Screen.FromControl(this).Bounds + " browser=" + (_browser == null ? "null" : _browser.Bounds.ToString()));
                     PushState();
                     BeginAccountCheck();
                 };
@@ -900,6 +900,8 @@ namespace ElleNia {
             // calls reuse it for as long as it still passes IsGameRoot.
             foreach (string c in System.Linq.Enumerable.Distinct(candidates)) {
                 if (IsGameRoot(c)) { _gameRoot = c; return c; }
+                string game = Path.Combine(c, "steamapps", "common", "Euro Truck Simulator 2");
+                if (IsGameRoot(game)) { _gameRoot = game; return game; }
             }
             if (allowPrompt) {
                 using (FolderBrowserDialog dlg = new FolderBrowserDialog()) {
