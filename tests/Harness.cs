@@ -62,11 +62,16 @@ namespace Tests {
             Process.BeginErrorReadLine();
         }
 
+        /// <summary>One call, answered within a minute: a job that hangs fails its test.</summary>
         public string Call(string line) {
             Process.StandardInput.WriteLine(line);
             StringBuilder reply = new StringBuilder();
-            string read;
-            while ((read = Process.StandardOutput.ReadLine()) != null && read.Length > 0) reply.AppendLine(read);
+            Thread reader = new Thread(delegate() {
+                string read;
+                while ((read = Process.StandardOutput.ReadLine()) != null && read.Length > 0) reply.AppendLine(read);
+            });
+            reader.Start();
+            if (!reader.Join(60000)) throw new TimeoutException(line + " was not answered");
             return reply.ToString().TrimEnd();
         }
 

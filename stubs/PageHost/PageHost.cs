@@ -13,6 +13,8 @@ using System.Windows.Forms;
 
 namespace PageHost {
     static class Program {
+        static readonly object _gate = new object();
+
         static int Main(string[] args) {
             Console.OutputEncoding = new UTF8Encoding(false);
             string exe = args.Length > 0 ? Path.GetFullPath(args[0]) : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ETS2-Box.exe");
@@ -36,7 +38,7 @@ namespace PageHost {
                 while ((line = stdin.ReadLine()) != null) {
                     if (line.Trim().Length == 0) continue;
                     string reply;
-                    lock (args) {
+                    lock (_gate) {
                         try { reply = Convert.ToString(form.Invoke(new Func<object>(delegate() { return Call(bridge, line.Trim()); }))); }
                         catch (Exception ex) { reply = (ex.InnerException ?? ex).Message; }
                         Console.WriteLine(reply.TrimEnd());
@@ -49,7 +51,7 @@ namespace PageHost {
             input.Start();
             ui.Join();
             // A reply still being printed when the window closes itself is let through.
-            lock (args) return 0;
+            lock (_gate) return 0;
         }
 
         static object FindBridge(Control parent) {
