@@ -19,7 +19,7 @@ namespace PageHost {
             Console.OutputEncoding = new UTF8Encoding(false);
             string exe = args.Length > 0 ? Path.GetFullPath(args[0]) : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ETS2-Box.exe");
             MethodInfo main = Assembly.LoadFrom(exe).EntryPoint;
-            Thread ui = new Thread(delegate() { main.Invoke(null, main.GetParameters().Length == 0 ? null : new object[] { new string[0] }); });
+            Thread ui = new Thread(delegate() { main.Invoke(null, null); });
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
             Form form = null;
