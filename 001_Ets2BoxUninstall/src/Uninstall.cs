@@ -224,6 +224,9 @@ namespace Ets2BoxUninstall
             info.UseShellExecute = false;
             info.CreateNoWindow = true;
             info.WindowStyle = ProcessWindowStyle.Hidden;
+            // The shell starts outside the folder, since rmdir cannot remove its own current
+            // directory.
+            info.WorkingDirectory = Path.GetTempPath();
             // The folder path is passed through an environment variable rather than spliced into
             // the command text, so spaces, quotes or & in the path are not parsed by cmd as
             // syntax.

@@ -249,8 +249,8 @@ namespace ElleNia {
                 // Example: at 90,500 chars the first 20,500 are removed. The desktop.log file on
                 // disk is never trimmed.
                 if (_log.Length > 90000) _log.Remove(0, _log.Length - 70000);
+                try { File.AppendAllText(Path.Combine(_baseDir, "desktop.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + line + Environment.NewLine, new UTF8Encoding(false)); } catch {}
             }
-            try { File.AppendAllText(Path.Combine(_baseDir, "desktop.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + line + Environment.NewLine, new UTF8Encoding(false)); } catch {}
         }
 
         public string GetLogText() {
@@ -896,7 +896,8 @@ namespace ElleNia {
                 candidates.Add(drive + ":\\SteamLibrary\\steamapps\\common\\Euro Truck Simulator 2");
                 candidates.Add(drive + ":\\Program Files (x86)\\Steam\\steamapps\\common\\Euro Truck Simulator 2");
             }
-            // The first candidate that has bin\win_x64 wins and is cached in _gameRoot. Later
+            // The first candidate, or its steamapps\common\Euro Truck Simulator 2 folder, that has
+            // bin\win_x64 wins and is cached in _gameRoot. Later
             // calls reuse it for as long as it still passes IsGameRoot.
             foreach (string c in System.Linq.Enumerable.Distinct(candidates)) {
                 if (IsGameRoot(c)) { _gameRoot = c; return c; }
