@@ -393,7 +393,7 @@ namespace ElleNia {
                 req.Method = method;
                 req.Timeout = 12000;
                 req.ReadWriteTimeout = 12000;
-                req.UserAgent = "ETS2-Box/1.2.1";
+                req.UserAgent = "ETS2-Box/" + AppVersion;
                 req.Accept = "application/json";
                 if (!String.IsNullOrEmpty(bearer)) req.Headers["Authorization"] = "Bearer " + bearer;
                 if (body != null) {
@@ -743,7 +743,7 @@ namespace ElleNia {
             // The three roots often point to the same folder, so duplicates are removed.
             // results.Contains still guards against the same file being reached through two
             // different root spellings that compare equal.
-            foreach (string r in new List<string>(System.Linq.Enumerable.Distinct(roots))) {
+            foreach (string r in System.Linq.Enumerable.Distinct(roots)) {
                 if (String.IsNullOrEmpty(r) || !Directory.Exists(r)) continue;
                 string ets2 = Path.Combine(r, "Euro Truck Simulator 2");
                 if (!Directory.Exists(ets2)) continue;
